@@ -72,7 +72,7 @@ public sealed class ExtensionBridge
         await _sendLock.WaitAsync();
         try
         {
-            await sock.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
+            await sock.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
         }
         finally
         {

@@ -117,6 +117,6 @@ public sealed class PlaceholderResolver
         // Checks every placeholder, not just the first, with the same trim and case-insensitive
         // prefix that Resolve uses.
         return Placeholder.IsMatch(text) &&
-               Placeholder.Matches(text).Any(m => m.Groups[1].Value.Trim().StartsWith("credential:", StringComparison.OrdinalIgnoreCase));
+               Placeholder.Matches(text).Cast<Match>().Any(m => m.Groups[1].Value.Trim().StartsWith("credential:", StringComparison.OrdinalIgnoreCase));
     }
 }

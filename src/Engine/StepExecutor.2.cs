@@ -222,7 +222,7 @@ public sealed partial class StepExecutor
         var path = _resolver.Resolve(GetParamString(step, "path") ?? "", context);
         // The path may use '>', '›' or '/' as the separator, so a menu label that contains '/'
         // cannot be addressed.
-        var parts = path.Split(new[] { '>', '›', '/' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = path.Split(new[] { '>', '›', '/' }).Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         if (parts.Length == 0) return Fail(step.Id, "Caminho do menu vazio");
 
         AutomationElement current = window;

@@ -610,7 +610,7 @@ public sealed partial class StepExecutor
     private StepResultModel ExecNbsDismissDialogs(StepModel step, Dictionary<string, object?> context)
     {
         var graceMs = GetParamInt(step, "timeoutMs") ?? 2000;
-        var titles = _resolver.Resolve(GetParamString(step, "titles") ?? "", context).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var titles = _resolver.Resolve(GetParamString(step, "titles") ?? "", context).Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         var contains = _resolver.Resolve(GetParamString(step, "contains") ?? "", context).Trim();
         var mustFind = GetParamBool(step, "mustFind");
         // At least 200 ms of polling, even if timeoutMs is 0 or negative.

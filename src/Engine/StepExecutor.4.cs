@@ -112,7 +112,7 @@ public sealed partial class StepExecutor
         if (step.Selector is null) return Fail(step.Id, "Seletor ausente");
         // The element lookup is capped at 5 s so most of the timeout remains for waiting on the
         // value itself.
-        var el = _locator.Find(StripVolatileAutomationId(step.Selector), timeout: Math.Min(timeout, 5000));
+        var el = _locator.Find(StripVolatileAutomationId(step.Selector), timeoutMs: Math.Min(timeout, 5000));
         if (el is null) return Fail(step.Id, "Campo não encontrado");
 
         var contains = _resolver.Resolve(GetParamString(step, "contains") ?? "", context).Trim();

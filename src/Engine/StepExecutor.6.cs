@@ -263,7 +263,7 @@ public sealed partial class StepExecutor
             var sel = new SelectorModel
             {
                 Window = scope,
-                Fallback = new[] { JsonSerializer.SerializeToElement(new { type = "ocr", text }) },
+                Fallback = new[] { JsonSerializer.SerializeToElement(new { strategy = "ocr", text }) },
             };
             UiPoint? pt = _locator.FindFallbackPoint(sel);
             if (pt is null) return false;

@@ -639,7 +639,7 @@ public sealed partial class StepExecutor
 
         // Split on '+' with empty parts removed, so "ctrl++a" yields ctrl and a. A literal plus
         // key cannot be named this way.
-        var parts = keys.Split('+', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var parts = keys.Split('+').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();
         var resolved = new List<VirtualKeyShort>(parts.Length);
         foreach (var part in parts)
         {

@@ -366,10 +366,10 @@ public sealed class MousePickService
         {
             // Both the containing top-level window and the element's own handle are compared, so
             // children of the overlay are excluded as well as the overlay itself.
-            var handle = TargetWindowResolver.GetTopLevelWindowHandle(el);
+            var handle = TopLevelWindows.RootHwndOf(el);
             if (handle != IntPtr.Zero && handle == _overlayHwnd) return true;
             var raw = el.Properties.NativeWindowHandle.ValueOrDefault;
-            if (raw != 0 && new IntPtr(raw) == _overlayHwnd) return true;
+            if (raw != IntPtr.Zero && raw == _overlayHwnd) return true;
         }
         catch
         {

@@ -139,12 +139,12 @@ public static class TopLevelWindows
             try
             {
                 var h = cur.Properties.NativeWindowHandle.ValueOrDefault;
-                if (h != 0)
+                if (h != IntPtr.Zero)
                 {
-                    var root = NativeMethods.GetAncestor(new IntPtr(h), NativeMethods.GA_ROOT);
+                    var root = NativeMethods.GetAncestor(h, NativeMethods.GA_ROOT);
                     // If GetAncestor fails, the element's own hwnd is returned instead, so a
                     // non-zero handle found is never lost.
-                    return root != IntPtr.Zero ? root : new IntPtr(h);
+                    return root != IntPtr.Zero ? root : h;
                 }
             }
             catch
