@@ -263,7 +263,7 @@ public sealed class ElementLocator
         return null;
     }
 
-    private static bool MatchesTarget(AutomationElement el, SelectorTarget t)
+    internal static bool MatchesTarget(AutomationElement el, SelectorTarget t)
     {
         try
         {

@@ -206,7 +206,7 @@ public sealed class MousePickService
                         var element = _host.Automation.FromPoint(pt);
                         if (element != null && !IsExcludedForElementPick(element))
                         {
-                            var selector = SelectorBuilder.FromElement(element, null);
+                            var selector = SelectorBuilder.FromElement(element, _targetRoot);
                             Console.WriteLine($"[captureSelector] capturado: {selector.Window.ProcessName}/{selector.Target.AutomationId ?? selector.Target.Name}");
                             RunOnUiThread(DoCleanup);
                             tcs.TrySetResult(selector);
