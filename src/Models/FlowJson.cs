@@ -16,7 +16,7 @@ public static class FlowJson
     {
         // A missing property or a non-integer value, e.g. 1.5 or "10", both give null.
         int? intProp(string name) =>
-            el.TryGetProperty(name, out var v) && v.TryGetInt32(out var n) ? n : null;
+            el.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
         List<StepModel>? branch(string name) =>
             el.TryGetProperty(name, out var v) ? ParseSteps(v) : null;
 
