@@ -94,7 +94,7 @@ public sealed class ElementLocator
     public AutomationElement? FindWindow(SelectorWindow sw, int timeoutMs = 3000)
     {
         AutomationElement? found = null;
-        Retry.WhileNull(() =>
+        Retry.WhileTrue(() =>
         {
             foreach (var c in CandidateWindows())
             {
@@ -103,7 +103,7 @@ public sealed class ElementLocator
                     if (MatchesWindow(sw, c.Title, c.ProcessName, c.ClassName))
                     {
                         found = c.Element;
-                        // Returning false ends Retry.WhileNull. The first matching candidate wins,
+                        // Returning false ends Retry.WhileTrue. The first matching candidate wins,
                         // in CandidateWindows order.
                         return false;
                     }
