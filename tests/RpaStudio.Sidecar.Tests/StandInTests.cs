@@ -28,7 +28,8 @@ public class StandInTests
 
     private static List<JsonElement> Run(Sidecar s, string flow, string variables = "{}")
     {
-        s.Send($$"""{"id":1,"op":"runFlow","flow":{{flow}},"variables":{{variables}}}""");
+        // One request per line: the flow written over several lines is joined first.
+        s.Send($$"""{"id":1,"op":"runFlow","flow":{{flow.Replace("\n", "")}},"variables":{{variables}}}""");
         return s.Until(1).Select(l => l.GetProperty("result")).ToList();
     }
 
