@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using RpaStudio.Sidecar.Engine;
 using RpaStudio.Sidecar.Ui;
@@ -20,10 +19,7 @@ public sealed class OrchestratorStepsTests : IDisposable
 
     public OrchestratorStepsTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = LocalServer.FreePort();
         _server.Prefixes.Add($"http://127.0.0.1:{port}/");
         _server.Start();
         _ = Task.Run(Serve);

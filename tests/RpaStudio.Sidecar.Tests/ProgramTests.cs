@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -14,7 +12,7 @@ public sealed class Sidecar : IDisposable
     private readonly Process _process;
     private readonly BlockingCollection<JsonElement> _lines = new();
 
-    public int ExtensionPort { get; } = FreePort();
+    public int ExtensionPort { get; } = LocalServer.FreePort();
 
     public Sidecar(IDictionary<string, string>? env = null)
     {
@@ -64,15 +62,6 @@ public sealed class Sidecar : IDisposable
             if (line.TryGetProperty("id", out var i) && i.ValueKind == JsonValueKind.Number && i.GetInt32() == id && !line.TryGetProperty("event", out _))
                 return got;
         }
-    }
-
-    public static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 
     public void Dispose()

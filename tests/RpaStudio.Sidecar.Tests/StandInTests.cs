@@ -73,7 +73,7 @@ public class StandInTests
     [Fact]
     public void SendLogAndGetAssetReachTheOrchestrator()
     {
-        var port = Sidecar.FreePort();
+        var port = LocalServer.FreePort();
         var calls = new ConcurrentQueue<string>();
         var orchestrator = Node($"stubs/orchestrator/server.js stubs/orchestrator/assets.example.json --port {port} --token T", calls);
         try
