@@ -53,12 +53,16 @@ public static class Program
 
         var input = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         string? line;
+        var pending = new List<Task>();
         while ((line = input.ReadLine()) != null)
         {
             if (line.Trim().Length == 0) continue;
             var request = line;
-            _ = Task.Run(() => Handle(request));
+            pending.Add(Task.Run(() => Handle(request)));
         }
+        // At end of input the requests already read finish and reply; a pick waits for no one, so it
+        // is cancelled, as stop does.
+        while (!Task.WaitAll(pending.ToArray(), 100)) _pick?.Cancel();
         Environment.Exit(0);
     }
 

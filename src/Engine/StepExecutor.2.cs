@@ -128,13 +128,18 @@ public sealed partial class StepExecutor
         try
         {
             var desktop = _host.Automation.GetDesktop();
-            var candidates = desktop.FindAllChildren(cf => cf.ByControlType(ControlType.Window));
+            var tops = desktop.FindAllChildren(cf => cf.ByControlType(ControlType.Window));
+            // A dialog owned by an application window is listed as a child of that window.
+            var candidates = tops.Concat(tops.SelectMany(w =>
+            {
+                try { return w.FindAllChildren(cf => cf.ByControlType(ControlType.Window)); }
+                catch { return []; }
+            }));
             foreach (var c in candidates)
             {
                 try
                 {
-                    // "#32770" is the standard Windows dialog class. Only top-level dialogs are
-                    // checked, so a dialog nested under its owner window is not found.
+                    // "#32770" is the standard Windows dialog class.
                     if (!string.Equals(c.ClassName, "#32770", StringComparison.OrdinalIgnoreCase)) continue;
                     var edit = FindFileNameEdit(c);
                     if (edit != null) return (c, edit);

@@ -364,7 +364,7 @@ public sealed partial class StepExecutor
         return i <= 0 ? "" : filialNome[..i].Trim();
     }
 
-    private bool EstaFocado(AutomationElement el)
+    private bool EstaFocado(AutomationElement el, bool seFalhar = false)
     {
         try
         {
@@ -377,7 +377,7 @@ public sealed partial class StepExecutor
             // field still counts as focused.
             return a.Width > 0 && f.Width > 0 && a.Contains(f);
         }
-        catch { return false; }
+        catch { return seFalhar; }
     }
 
     private static string ReadValue(AutomationElement el)

@@ -125,7 +125,7 @@ public sealed partial class StepExecutor
         var processed = WindowWaiter.WaitUntil(() =>
         {
             if (!TopLevelWindows.IsForeground(hwnd)) return false;
-            try { return _host.Automation.FocusedElement() is not null && !EstaFocado(el); }
+            try { return _host.Automation.FocusedElement() is not null && !EstaFocado(el, seFalhar: true); }
             catch { return false; }
         }, timeout, 250);
         if (!processed)

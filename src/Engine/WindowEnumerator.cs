@@ -65,8 +65,10 @@ public static class WindowEnumerator
         // With shell execute, Start can return null when no new process is created; that is
         // reported as a failure to start.
         var proc = Process.Start(psi) ?? throw new InvalidOperationException($"Não foi possível iniciar: {path}");
-        // Waits at most 5 s; for a process with no message loop this call throws.
-        proc.WaitForInputIdle(5000);
+        // Waits at most 5 s. A process with no message loop, or one already gone (a launcher that
+        // hands over to the ApplicationFrameHost), throws here; the frame search below covers it.
+        try { proc.WaitForInputIdle(5000); }
+        catch (InvalidOperationException) { }
 
         // Espera até ~6s (24 × 250 ms) a janela aparecer. Apps UWP entregam o frame na
         // ApplicationFrameHost, por isso a busca também pelo título esperado do frame.
@@ -95,12 +97,13 @@ public static class WindowEnumerator
             Thread.Sleep(250);
         }
 
-        // After the wait, one last frame search; failing that, the process name stands in as the
-        // title.
+        // After the wait, one last frame search; failing that, the process name (the file's own name
+        // once the process is gone) stands in as the title.
+        var name = proc.HasExited ? exeName : proc.ProcessName;
         return TryFindUwpFrame(host, exeName) ?? new WindowInfoModel
         {
-            Title = proc.ProcessName,
-            ProcessName = proc.ProcessName,
+            Title = name,
+            ProcessName = name,
             ProcessId = proc.Id
         };
     }

@@ -206,7 +206,10 @@ public sealed class MousePickService
                         var element = _host.Automation.FromPoint(pt);
                         if (element != null && !IsExcludedForElementPick(element))
                         {
-                            var selector = SelectorBuilder.FromElement(element, _targetRoot);
+                            // The scoped window is the root only for an element inside it.
+                            var hwnd = TopLevelWindows.RootHwndOf(element);
+                            var root = _targetRoot != null && hwnd != IntPtr.Zero && hwnd == TopLevelWindows.RootHwndOf(_targetRoot) ? _targetRoot : null;
+                            var selector = SelectorBuilder.FromElement(element, root);
                             Console.WriteLine($"[captureSelector] capturado: {selector.Window.ProcessName}/{selector.Target.AutomationId ?? selector.Target.Name}");
                             RunOnUiThread(DoCleanup);
                             tcs.TrySetResult(selector);
