@@ -283,12 +283,7 @@ public static class Program
         {
             var stream = client.GetStream();
             var key = ReadUpgradeKey(stream);
-            if (key == null)
-            {
-                var bad = Encoding.ASCII.GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                stream.Write(bad, 0, bad.Length);
-                return;
-            }
+            if (key == null) return;
             string accept;
             using (var sha1 = SHA1.Create())
                 accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
@@ -335,7 +330,7 @@ public static class Program
         while (!head.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
         {
             var b = stream.ReadByte();
-            if (b < 0 || head.Length > 16 * 1024) return null;
+            if (b < 0) return null;
             head.Append((char)b);
         }
         return head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.None)

@@ -5,7 +5,7 @@ using RpaStudio.Sidecar.Ui;
 namespace RpaStudio.Sidecar.Engine;
 
 /// <summary>Onde a barra do NBS ficou depois de acoplada, com o relato para o log do passo.</summary>
-public sealed record NbsBarPlacement(Rectangle Bounds, string Relato);
+public sealed record NbsBarPlacement(string Relato);
 
 /// <summary>A barra NBSShortCut (sempre-por-cima) encostada à direita da área útil da tela.</summary>
 public static class NbsBar
@@ -30,9 +30,9 @@ public static class NbsBar
             int w = r.Right - r.Left, h = Math.Min(r.Bottom - r.Top, area.Height);
             var alvo = new Rectangle(area.Right - w, area.Top, w, h);
             if (r.Left == alvo.Left && r.Top == alvo.Top && r.Bottom - r.Top == h)
-                return new NbsBarPlacement(alvo, $"barra do NBS já encostada à direita ({alvo.Left},{alvo.Top}) {w}x{h}");
+                return new NbsBarPlacement($"barra do NBS já encostada à direita ({alvo.Left},{alvo.Top}) {w}x{h}");
             if (!NativeMethods.MoveWindow(bar.Hwnd, alvo.Left, alvo.Top, w, h, true)) return null;
-            return new NbsBarPlacement(alvo, $"barra do NBS encostada à direita ({alvo.Left},{alvo.Top}) {w}x{h}");
+            return new NbsBarPlacement($"barra do NBS encostada à direita ({alvo.Left},{alvo.Top}) {w}x{h}");
         }
         catch { return null; }
     }

@@ -32,13 +32,11 @@ namespace Windows.Globalization
 namespace Windows.Storage.Streams
 {
     /// <summary>Fluxo em memória com posição, como o do WinRT.</summary>
-    public sealed class InMemoryRandomAccessStream : IDisposable
+    public sealed class InMemoryRandomAccessStream
     {
         internal MemoryStream Buffer { get; } = new();
 
         public void Seek(ulong position) => Buffer.Position = (long)position;
-
-        public void Dispose() => Buffer.Dispose();
     }
 
     /// <summary>Escreve bytes no fluxo; ao ser descartado fecha o fluxo, salvo depois de DetachStream.</summary>
@@ -67,7 +65,7 @@ namespace Windows.Storage.Streams
 
         public void Dispose()
         {
-            _stream?.Dispose();
+            _stream?.Buffer.Dispose();
             _stream = null;
         }
 

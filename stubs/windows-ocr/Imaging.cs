@@ -6,9 +6,9 @@ using Windows.Storage.Streams;
 
 namespace Windows.Graphics.Imaging
 {
-    public enum BitmapPixelFormat { Unknown, Rgba8, Bgra8, Gray8 }
+    public enum BitmapPixelFormat { Bgra8 }
 
-    public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
+    public enum BitmapAlphaMode { Premultiplied, Straight }
 
     public sealed class SoftwareBitmap
     {

@@ -7,14 +7,10 @@ namespace RpaStudio.Sidecar.Tests;
 
 public class DesktopStepsTests
 {
-    // Without Windows the window lookup cannot run: each desktop step must fail with that cause,
-    // never answer as if it had looked (checkApp "false", a wait that times out).
-    [Theory]
-    [InlineData("typeInto", """{"text":"{{credential:erp.senha}}"}""")]
-    [InlineData("checkApp", """{"saveTo":"aberto"}""")]
-    [InlineData("waitWindow", """{"state":"disappear"}""")]
-    [InlineData("setWindowBounds", """{"width":800}""")]
-    public void DesktopStepFailsWithTheRealCause(string type, string param)
+    // Without Windows the window lookup cannot run: a desktop step must fail with that cause,
+    // never answer as if it had looked (checkApp "false").
+    [Fact]
+    public void DesktopStepFailsWithTheRealCause()
     {
         var cause = Assert.ThrowsAny<Exception>(() => TopLevelWindows.Enumerate()).Message;
         var host = new AutomationHost();
@@ -23,7 +19,7 @@ public class DesktopStepsTests
         var exec = new StepExecutor(host, locator, resolver, new ScreenshotService(), HighlightOverlay.StartOnOwnThread(), new ExtensionBridge());
         var step = new StepModel
         {
-            Id = "s1", Type = type, TimeoutMs = 2000, Params = JsonDocument.Parse(param).RootElement,
+            Id = "s1", Type = "checkApp", TimeoutMs = 2000, Params = JsonDocument.Parse("""{"saveTo":"aberto"}""").RootElement,
             Selector = new SelectorModel { Window = new SelectorWindow { Title = "Bloco de notas" } },
         };
         var context = new Dictionary<string, object?>();

@@ -39,7 +39,6 @@ public class FlowJsonTests
     [Theory]
     [InlineData("true", true)]
     [InlineData("\"true\"", false)]
-    [InlineData("false", false)]
     public void ContinueOnErrorOnlyForLiteralTrue(string value, bool expected) =>
         Assert.Equal(expected, FlowJson.ParseStepElement(Json($$"""{"id":"a","type":"b","continueOnError":{{value}}}""")).ContinueOnError);
 

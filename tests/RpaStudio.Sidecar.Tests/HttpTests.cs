@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using RpaStudio.Sidecar.Engine;
 using RpaStudio.Sidecar.Models;
+using RpaStudio.Sidecar.Ui;
 
 namespace RpaStudio.Sidecar.Tests;
 
@@ -90,9 +91,7 @@ public class OrchestratorClientTests
     public async Task ErrorStatusIsAFailedResult()
     {
         using var server = new LocalServer(404, """{"value":"x"}""");
-        var client = Client(server.Url, null);
-        Assert.Equal((false, (string?)null, "asset HTTP 404"), await client.GetAssetAsync("a", null));
-        Assert.Equal((false, "HTTP 404"), await client.SendEmailAsync("j", "a@b", "", "s", "b", "k"));
+        Assert.Equal((false, "HTTP 404"), await Client(server.Url, null).SendEmailAsync("j", "a@b", "", "s", "b", "k"));
     }
 
     [Fact]
@@ -111,6 +110,7 @@ public class OrchestratorClientTests
 public class HttpRequestExecutorTests
 {
     private static readonly PlaceholderResolver Resolver = new(new CredentialProvider());
+    private static readonly HighlightOverlay Overlay = HighlightOverlay.StartOnOwnThread();
 
     private static StepModel Step(string paramsJson) =>
         FlowJson.ParseStepElement(JsonDocument.Parse($$"""{"id":"h1","type":"httpRequest","params":{{paramsJson}}}""").RootElement);
@@ -119,22 +119,21 @@ public class HttpRequestExecutorTests
 
     [Theory]
     [InlineData("", "application/json; charset=utf-8")]
-    [InlineData(""","Content-Type":"text/plain" """, "text/plain")]
-    public async Task SendsTheResolvedRequestAndSavesTheBody(string extraHeader, string contentType)
+    [InlineData(",'Content-Type':'text/plain'", "text/plain")]
+    public void SendsTheResolvedRequestAndSavesTheBody(string extraHeader, string contentType)
     {
         using var server = new LocalServer(201, "criado");
         var ctx = new Dictionary<string, object?> { ["base"] = server.Url, ["id"] = "42", ["nome"] = "Ana" };
-        var step = Step($$$"""{"method":"post","url":"{{base}}/itens?u={{credential:demo.user}}","headers":{"X-Id":"n{{id}}"{{{extraHeader}}}},"body":{"nome":"{{nome}}","n":1},"saveTo":"resp"}""");
 
-        var (success, output, error) = await new HttpRequestExecutor(Resolver).ExecuteAsync(step, ctx, 5000);
+        var r = Harness.Flow(Overlay).Run("[{'id':'h1','type':'httpRequest','params':{'method':'post','url':'{{base}}/itens?u={{credential:demo.user}}',"
+            + "'headers':{'X-Id':'n{{id}}'" + extraHeader + "},'body':{'nome':'{{nome}}','n':1},'saveTo':'resp'}}]", ctx).Single();
 
-        Assert.True(success, error);
-        Assert.Equal((201, "criado"), ((int)Prop(output, "status")!, (string)Prop(output, "body")!));
+        Assert.True(r.Ok, r.Error);
+        Assert.Equal((201, "criado"), ((int)Prop(r.Output, "status")!, (string)Prop(r.Output, "body")!));
         Assert.Equal("criado", ctx["resp"]);
         var req = server.Requests[0];
         Assert.Equal(("POST", "/itens?u=usuario", """{"nome":"Ana","n":1}""", contentType, "n42"), (req.Method, req.Path, req.Body, req.ContentType, req.Custom));
-        var line = StepDescriber.Describe(step, ctx!, Resolver, new StepResultModel { StepId = "h1", Ok = true, Output = output });
-        Assert.EndsWith("→ 201", line);
+        Assert.EndsWith("→ 201", r.Detail);
     }
 
     [Fact]

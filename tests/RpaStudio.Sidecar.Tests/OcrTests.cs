@@ -11,10 +11,12 @@ public class OcrTests
     {
         var locator = new ElementLocator(new AutomationHost());
         Assert.True(locator.OcrAvailable);
-        string text = "";
+        Form? form = null;
+        var region = Rectangle.Empty;
+        using var shown = new ManualResetEventSlim();
         var ui = new Thread(() =>
         {
-            using var form = new Form
+            form = new Form
             {
                 FormBorderStyle = FormBorderStyle.None,
                 StartPosition = FormStartPosition.Manual,
@@ -22,25 +24,30 @@ public class OcrTests
                 BackColor = Color.White,
                 TopMost = true,
             };
-            form.Controls.Add(new Label
+            var label = new Label
             {
                 Text = "Pedido aprovado",
                 Font = new Font(FontFamily.GenericSansSerif, 28),
                 ForeColor = Color.Black,
                 AutoSize = true,
                 Location = new Point(10, 20),
-            });
+            };
+            form.Controls.Add(label);
             form.Shown += (_, _) =>
             {
-                Application.DoEvents();
-                Thread.Sleep(300);
-                text = locator.OcrScreenRegionText(new Rectangle(40, 40, 520, 120));
-                form.Close();
+                // Only the label's own rectangle is read: Mono may leave the rest of the form unpainted.
+                region = label.RectangleToScreen(label.ClientRectangle);
+                shown.Set();
             };
             Application.Run(form);
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
+        Assert.True(shown.Wait(60_000));
+        // Read until the painted label shows, or the deadline.
+        var text = "";
+        WindowWaiter.WaitUntil(() => (text = locator.OcrScreenRegionText(region)).Contains("Pedido aprovado"), 30_000, 200);
+        form!.BeginInvoke(new Action(form.Close));
         Assert.True(ui.Join(60_000));
         Assert.Contains("Pedido aprovado", text);
     }

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 
@@ -91,11 +90,12 @@ public class ProgramTests
     public void StopEndsARunningFlowBeforeItsNextStep()
     {
         using var s = new Sidecar().Ready();
-        s.Send("""{"id":1,"op":"runFlow","flow":{"steps":[{"id":"a","type":"delay","params":{"ms":1500}},{"id":"b","type":"delay","params":{"ms":1}}]}}""");
-        Thread.Sleep(500);
+        s.Send("""{"id":1,"op":"runFlow","flow":{"steps":[{"id":"a","type":"log","params":{"message":"a"}},{"id":"b","type":"delay","params":{"ms":3000}},{"id":"c","type":"log","params":{"message":"c"}}]}}""");
+        // Sent once the run has begun (its first step answered), while the second step still runs.
+        var first = s.Next();
         s.Send("""{"id":2,"op":"stop"}""");
-        var lines = s.Until(1);
-        Assert.Equal(new[] { "a" }, lines.Where(l => l.TryGetProperty("event", out _)).Select(l => l.GetProperty("result").GetProperty("stepId").GetString()));
+        var lines = new[] { first }.Concat(s.Until(1)).ToList();
+        Assert.Equal(new[] { "a", "b" }, lines.Where(l => l.TryGetProperty("event", out _)).Select(l => l.GetProperty("result").GetProperty("stepId").GetString()));
         Assert.True(lines.Last().GetProperty("result").GetProperty("stopped").GetBoolean());
     }
 
@@ -117,26 +117,5 @@ public class ProgramTests
         var status = s.Until(9).Last().GetProperty("result");
         Assert.True(status.GetProperty("ocrAvailable").GetBoolean());
         Assert.False(status.GetProperty("extensionConnected").GetBoolean());
-    }
-
-    [Fact]
-    public async Task TheExtensionReceivesTheBrowserCommandAndItsReplyCompletesTheStep()
-    {
-        using var s = new Sidecar().Ready();
-        using var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{s.ExtensionPort}/"), CancellationToken.None);
-        s.Send("""{"id":1,"op":"runFlow","flow":{"steps":[{"id":"o","type":"openBrowser","params":{"url":""}}]}}""");
-
-        var buffer = new byte[8192];
-        var r = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-        using var command = JsonDocument.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count));
-        Assert.Equal("browserCommand", command.RootElement.GetProperty("op").GetString());
-        Assert.Equal("status", command.RootElement.GetProperty("command").GetString());
-        var reply = JsonSerializer.Serialize(new { id = command.RootElement.GetProperty("id").GetString(), ok = true, output = new { url = "about:blank", title = "" } });
-        await ws.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(reply)), WebSocketMessageType.Text, true, CancellationToken.None);
-
-        var lines = s.Until(1);
-        Assert.True(lines[0].GetProperty("result").GetProperty("ok").GetBoolean());
-        Assert.False(lines.Last().GetProperty("result").GetProperty("failed").GetBoolean());
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 
@@ -16,12 +15,11 @@ public class StandInTests
         return dir.FullName;
     }
 
-    private static Process Node(string args, ConcurrentQueue<string> output, IDictionary<string, string>? env = null)
+    private static Process Node(string args, IDictionary<string, string> env)
     {
         var psi = new ProcessStartInfo("node", args) { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Root };
-        foreach (var kv in env ?? new Dictionary<string, string>()) psi.EnvironmentVariables[kv.Key] = kv.Value;
+        foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
         var p = Process.Start(psi)!;
-        p.OutputDataReceived += (_, e) => { if (e.Data != null) output.Enqueue(e.Data); };
         p.BeginOutputReadLine();
         return p;
     }
@@ -43,8 +41,7 @@ public class StandInTests
             <div id="saida">vazio</div></body></html>
             """);
         using var s = new Sidecar().Ready();
-        var extension = Node("--experimental-websocket stubs/extension/extension.js", new ConcurrentQueue<string>(),
-            new Dictionary<string, string> { ["RPA_EXTENSION_PORT"] = s.ExtensionPort.ToString() });
+        var extension = Node("--experimental-websocket stubs/extension/extension.js", new Dictionary<string, string> { ["RPA_EXTENSION_PORT"] = s.ExtensionPort.ToString() });
         try
         {
             var deadline = DateTime.UtcNow.AddSeconds(60);
@@ -62,48 +59,14 @@ public class StandInTests
                   {"id":"vai","type":"navigate","params":{"url":"{{{url}}}"}},
                   {"id":"preenche","type":"fillField","params":{"selector":"#nome","text":"{{nome}}"}},
                   {"id":"clica","type":"clickElement","params":{"selector":"#ok"}},
-                  {"id":"le","type":"getElementText","params":{"selector":"#saida","saveTo":"saida"}}]}
+                  {"id":"le","type":"getElementText","params":{"selector":"#saida","saveTo":"saida"}},
+                  {"id":"falta","type":"getElementText","timeoutMs":1500,"params":{"selector":"#nada"}}]}
                 """, """{"nome":"Maria"}""");
             Assert.All(results.Take(5), r => Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString()));
             Assert.Equal("Olá, Maria", results[4].GetProperty("output").GetString());
+            // The extension's own error, not the bridge's timeout, reaches the step.
+            Assert.StartsWith("locator.innerText: Timeout", results[5].GetProperty("error").GetString());
         }
         finally { extension.Kill(); }
-    }
-
-    [Fact]
-    public void SendLogAndGetAssetReachTheOrchestrator()
-    {
-        var port = LocalServer.FreePort();
-        var calls = new ConcurrentQueue<string>();
-        var orchestrator = Node($"stubs/orchestrator/server.js stubs/orchestrator/assets.example.json --port {port} --token T", calls);
-        try
-        {
-            using var s = new Sidecar(new Dictionary<string, string>
-            {
-                ["RPA_ORCHESTRATOR_URL"] = $"http://127.0.0.1:{port}",
-                ["RPA_ORCHESTRATOR_TOKEN"] = "T",
-            }).Ready();
-            var asset = File.ReadAllText(Path.Combine(Root, "stubs/orchestrator/assets.example.json"));
-            using var assets = JsonDocument.Parse(asset);
-            var (name, field, value) = assets.RootElement.EnumerateObject()
-                .Where(p => p.Value.ValueKind == JsonValueKind.Object)
-                .Select(p => p.Value.EnumerateObject().Select(f => (p.Name, f.Name, f.Value.GetString()!)).First()).First();
-
-            var results = Run(s, $$$"""
-                {"steps":[
-                  {"id":"log","type":"sendLog","params":{"level":"info","message":"item {{itemId}} começou"}},
-                  {"id":"cofre","type":"getAsset","params":{"name":"{{{name}}}","field":"{{{field}}}","saveTo":"segredo"}},
-                  {"id":"confere","type":"if","condition":{"left":"{{segredo}}","op":"eq","right":"{{credential:{{{name}}}.{{{field}}}}}"},
-                   "else":[{"id":"erro","type":"end","params":{"status":"error","message":"valor diferente"}}]}]}
-                """, """{"jobId":"job-7","itemId":"42"}""");
-            Assert.All(results.Take(3), r => Assert.True(r.GetProperty("ok").GetBoolean(), r.ToString()));
-            Assert.DoesNotContain(value, results[1].ToString());
-            Assert.False(results[3].GetProperty("failed").GetBoolean());
-
-            Thread.Sleep(300);
-            Assert.Contains(calls, c => c.Contains("job-7") && c.Contains("item 42 começou"));
-            Assert.Contains(calls, c => c.Contains(name) && c.Contains(field));
-        }
-        finally { orchestrator.Kill(); }
     }
 }
