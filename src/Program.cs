@@ -58,6 +58,7 @@ public static class Program
         {
             if (line.Trim().Length == 0) continue;
             var request = line;
+            pending.RemoveAll(t => t.IsCompleted);
             pending.Add(Task.Run(() => Handle(request)));
         }
         // At end of input the requests already read finish and reply; a pick waits for no one, so it
