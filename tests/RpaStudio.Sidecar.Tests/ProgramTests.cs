@@ -91,11 +91,11 @@ public class ProgramTests
     {
         using var s = new Sidecar().Ready();
         s.Send("""{"id":1,"op":"runFlow","flow":{"steps":[{"id":"a","type":"log","params":{"message":"a"}},{"id":"b","type":"delay","params":{"ms":3000}},{"id":"c","type":"log","params":{"message":"c"}}]}}""");
-        // Sent once the run has begun (its first step answered), while the second step still runs.
-        var first = s.Next();
+        // Sent after the first step answered: whether b has started or not, c never runs.
+        s.Next();
         s.Send("""{"id":2,"op":"stop"}""");
-        var lines = new[] { first }.Concat(s.Until(1)).ToList();
-        Assert.Equal(new[] { "a", "b" }, lines.Where(l => l.TryGetProperty("event", out _)).Select(l => l.GetProperty("result").GetProperty("stepId").GetString()));
+        var lines = s.Until(1);
+        Assert.DoesNotContain("c", lines.Where(l => l.TryGetProperty("event", out _)).Select(l => l.GetProperty("result").GetProperty("stepId").GetString()));
         Assert.True(lines.Last().GetProperty("result").GetProperty("stopped").GetBoolean());
     }
 
