@@ -223,8 +223,8 @@ public sealed class ElementLocator
         //    name_match exact (default) or contains.
         if (!string.IsNullOrWhiteSpace(t.Name) || !string.IsNullOrWhiteSpace(t.ControlType) || !string.IsNullOrWhiteSpace(t.ClassName))
         {
-            // When AutomationId is set, MatchesTarget compares only the id and ignores the other
-            // fields.
+            // MatchesTarget compares these fields; the AutomationId, already missed above, counts
+            // only when it is the sole field.
             var matches = window.FindAllDescendants().Where(el => MatchesTarget(el, t)).ToList();
             if (matches.Count > 0)
             {
@@ -267,7 +267,7 @@ public sealed class ElementLocator
     {
         try
         {
-            if (!string.IsNullOrWhiteSpace(t.AutomationId))
+            if (!string.IsNullOrWhiteSpace(t.AutomationId) && string.IsNullOrWhiteSpace(t.Name) && string.IsNullOrWhiteSpace(t.ControlType) && string.IsNullOrWhiteSpace(t.ClassName))
                 return el.Properties.AutomationId.ValueOrDefault == t.AutomationId;
             if (!string.IsNullOrWhiteSpace(t.Name))
             {
@@ -499,9 +499,9 @@ public sealed class ElementLocator
         // digito da frente); nesse caso a crua fica e a "cell-*" sai.
         var descartadas = new HashSet<string>();
         // A "cell-X" read competes with its plain "X" twin. If cell is shorter and contained in,
-        // or at least 0.80 similar to, the plain read, cell is taken as truncated and the plain
-        // read is dropped. If the two differ in any other way, the cell read is dropped. Example:
-        // cell "234" against plain "1234" drops the plain read "1234".
+        // or at least 0.80 similar to, the plain read, cell is taken as truncated and dropped. If
+        // the two differ in any other way, the plain read is dropped. Example: cell "234" against
+        // plain "1234" drops the cell read "234".
         foreach (var cand in resultados.Where(c => c.Item1.StartsWith("cell-", StringComparison.Ordinal)))
         {
             var cruName = cand.Item1["cell-".Length..];
@@ -511,8 +511,8 @@ public sealed class ElementLocator
             var cruCanon = OcrMatch.Canon(cru.Item2);
             bool truncada = candCanon.Length < cruCanon.Length
                 && (cruCanon.Contains(candCanon, StringComparison.Ordinal) || OcrMatch.CharSimilarity(candCanon, cruCanon) >= 0.80);
-            if (truncada) descartadas.Add(cruName);
-            else if (candCanon != cruCanon) descartadas.Add(cand.Item1);
+            if (truncada) descartadas.Add(cand.Item1);
+            else if (candCanon != cruCanon) descartadas.Add(cruName);
         }
         var elegiveis = resultados.Where(c => !descartadas.Contains(c.Item1)).ToList();
         // If every read was discarded, all non-empty reads compete again, so a winner always
@@ -658,18 +658,20 @@ public sealed class ElementLocator
 
     private static Bitmap? CaptureRegion(Rectangle region)
     {
+        Bitmap? bmp = null;
         try
         {
             // An empty or negative size returns null instead of throwing.
             if (region.Width <= 0 || region.Height <= 0)
                 return null;
-            var bmp = new Bitmap(region.Width, region.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            bmp = new Bitmap(region.Width, region.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using var g = Graphics.FromImage(bmp);
             g.CopyFromScreen(region.X, region.Y, 0, 0, region.Size);
             return bmp;
         }
         catch
         {
+            bmp?.Dispose();
             return null;
         }
     }
@@ -691,10 +693,9 @@ public sealed class ElementLocator
             if (b64.StartsWith("data:", StringComparison.OrdinalIgnoreCase) && comma >= 0)
                 b64 = b64[(comma + 1)..];
             var bytes = Convert.FromBase64String(b64);
-            using var ms = new MemoryStream(bytes);
-            // The stream is disposed right after construction, so the returned Bitmap must not
-            // need the stream afterwards. Callers dispose the Bitmap.
-            return new Bitmap(ms);
+            // GDI+ reads the stream for the Bitmap's whole lifetime, so it is left open. Callers
+            // dispose the Bitmap.
+            return new Bitmap(new MemoryStream(bytes));
         }
         catch
         {

@@ -152,31 +152,31 @@ public sealed class ExtensionBrowserEngine : IBrowserEngine
     }
 
     public void Click(string by, string selector, int index, int timeoutMs) =>
-        Send("click", new { by, selector, index, timeoutMs }, timeoutMs);
+        Send("click", new { by, selector, index, timeoutMs }, timeoutMs + 5_000);
 
     public void Fill(string by, string selector, string text, bool clearFirst, int index, int timeoutMs) =>
-        Send("fill", new { by, selector, text, clearFirst, index, timeoutMs }, timeoutMs);
+        Send("fill", new { by, selector, text, clearFirst, index, timeoutMs }, timeoutMs + 5_000);
 
     public void SelectOption(string by, string selector, string optionBy, string option, int index, int timeoutMs) =>
-        Send("selectOption", new { by, selector, optionBy, option, index, timeoutMs }, timeoutMs);
+        Send("selectOption", new { by, selector, optionBy, option, index, timeoutMs }, timeoutMs + 5_000);
 
     public void Hover(string by, string selector, int index, int timeoutMs) =>
-        Send("hover", new { by, selector, index, timeoutMs }, timeoutMs);
+        Send("hover", new { by, selector, index, timeoutMs }, timeoutMs + 5_000);
 
     public void Upload(string by, string selector, string path, int index, int timeoutMs) =>
-        Send("upload", new { by, selector, path, index, timeoutMs }, timeoutMs);
+        Send("upload", new { by, selector, path, index, timeoutMs }, timeoutMs + 5_000);
 
     public string GetText(string by, string selector, int index, int timeoutMs) =>
-        Str(Send("getText", new { by, selector, index, timeoutMs }, timeoutMs), "value");
+        Str(Send("getText", new { by, selector, index, timeoutMs }, timeoutMs + 5_000), "value");
 
     public string GetValue(string by, string selector, int index, int timeoutMs) =>
-        Str(Send("getValue", new { by, selector, index, timeoutMs }, timeoutMs), "value");
+        Str(Send("getValue", new { by, selector, index, timeoutMs }, timeoutMs + 5_000), "value");
 
     public string GetHtml(string by, string selector, string kind, int index, int timeoutMs) =>
-        Str(Send("getHtml", new { by, selector, kind, index, timeoutMs }, timeoutMs), "value");
+        Str(Send("getHtml", new { by, selector, kind, index, timeoutMs }, timeoutMs + 5_000), "value");
 
     public string GetAttribute(string by, string selector, string attribute, int index, int timeoutMs) =>
-        Str(Send("getAttribute", new { by, selector, attribute, index, timeoutMs }, timeoutMs), "value");
+        Str(Send("getAttribute", new { by, selector, attribute, index, timeoutMs }, timeoutMs + 5_000), "value");
 
     public string GetTexts(string by, string selector) =>
         Str(Send("getTexts", new { by, selector }, 30_000), "value");

@@ -101,7 +101,7 @@ public static class StepDescriber
             "loop" => step.WhileCondition is not null
                 ? $"repetiu enquanto {Condicao(step.WhileCondition, ctx, resolver)}"
                 : $"repetiu {lp("times") ?? "?"}×",
-            "forEach" => $"percorreu {Aspas(Bruto(step, "items"))} em {Aspas(lp("itemVar"))}",
+            "forEach" => $"percorreu {Aspas(Limpar(Bruto(step, "items")))} em {Aspas(lp("itemVar"))}",
             "runSequence" => $"executou a sub-rotina {Aspas(lp("sequenceId"))}",
 
             // ── Espera específica ──────────────────────────────────────────────
@@ -303,13 +303,13 @@ public static class StepDescriber
             // Entries with no name or a blank name are skipped and do not count toward the limit
             // of four.
             if (string.IsNullOrWhiteSpace(nome)) continue;
+            // A fifth named assignment adds an ellipsis entry and stops the loop. This gives at most
+            // five list entries, so long blocks stay short in the log.
+            if (nomes.Count == 4) { nomes.Add("…"); break; }
             // String values are read unquoted and other JSON kinds as raw text. Each value then
             // goes through Valor, so credentials are hidden and placeholders are resolved.
             var bruto = item.TryGetProperty("value", out var v) ? v.ValueKind == JsonValueKind.String ? v.GetString() : v.ToString() : null;
             nomes.Add(Campo(nome, Valor(bruto, ctx, resolver)));
-            // After four assignments an ellipsis entry is added and the loop stops. This gives at
-            // most five list entries, so long blocks stay short in the log.
-            if (nomes.Count == 4) { nomes.Add("…"); break; }
         }
         return nomes.Count == 0 ? "variáveis" : string.Join(", ", nomes);
     }

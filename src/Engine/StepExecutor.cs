@@ -173,7 +173,7 @@ public sealed partial class StepExecutor
         // to blank also fails here.
         if (string.IsNullOrWhiteSpace(path))
             return Fail(step.Id, "Caminho do aplicativo vazio");
-        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Arguments = args ?? "" });
+        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true, Arguments = args ?? "" })?.Dispose();
         // Launched apps get a fixed settle time: 2000 ms for paths matched by IsLikelyUwpPath, 800
         // ms otherwise. Later steps that locate the window depend on this pause.
         Thread.Sleep(IsLikelyUwpPath(path) ? 2000 : 800);

@@ -64,7 +64,7 @@ public static class WindowEnumerator
         var psi = new ProcessStartInfo(path) { UseShellExecute = true, Arguments = args ?? "" };
         // With shell execute, Start can return null when no new process is created; that is
         // reported as a failure to start.
-        var proc = Process.Start(psi) ?? throw new InvalidOperationException($"Não foi possível iniciar: {path}");
+        using var proc = Process.Start(psi) ?? throw new InvalidOperationException($"Não foi possível iniciar: {path}");
         // Waits at most 5 s. A process with no message loop, or one already gone (a launcher that
         // hands over to the ApplicationFrameHost), throws here; the frame search below covers it.
         try { proc.WaitForInputIdle(5000); }

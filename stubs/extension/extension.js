@@ -45,10 +45,8 @@ function locate(p, a) {
 }
 
 const one = (p, a) => locate(p, a).nth(a.index || 0);
-// The sidecar waits timeoutMs (at least 1 s) for the reply to a command on an element: this gives up
-// a little earlier, so its own error reaches the step rather than the sidecar's timeout.
-const opts = (a) => (a.timeoutMs > 0 ? { timeout: Math.max(a.timeoutMs, 1000) - 500 } : {});
-const waitOpts = (a) => (a.timeoutMs > 0 ? { timeout: a.timeoutMs } : {});
+// A command on an element waits timeoutMs for it; the sidecar waits 5 s longer for the reply.
+const opts = (a) => (a.timeoutMs > 0 ? { timeout: a.timeoutMs } : {});
 const states = { present: 'attached', visible: 'visible', hidden: 'hidden', absent: 'detached' };
 
 // Title and URL come from the browser, not from the page's script, so status still answers while
@@ -71,7 +69,7 @@ const commands = {
     const loc = locate(p, a);
     let ok = true;
     try {
-      await loc.first().waitFor({ state, ...waitOpts(a) });
+      await loc.first().waitFor({ state, ...opts(a) });
     } catch (e) {
       // Running out of time is an answer here ("not found"), not a failure of the command.
       if (e.name !== 'TimeoutError') throw e;

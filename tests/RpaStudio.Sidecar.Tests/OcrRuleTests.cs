@@ -43,8 +43,8 @@ public class OcrRuleTests
     [InlineData("", null, "", "")]
     [InlineData("up3= |up3-inv=", null, "up3", "")]
     [InlineData("cell-up3=1284|up3=1234", "1234", "up3", "1234")]
-    [InlineData("cell-up3=234|up3=1234", null, "cell-up3", "234")]       // cell is the truncated-looking twin: plain dropped
-    [InlineData("cell-up3=ABCD|up3=1234", null, "up3", "1234")]          // otherwise different: cell dropped
+    [InlineData("cell-up3=234|up3=1234", null, "up3", "1234")]           // cell is the truncated-looking twin: cell dropped
+    [InlineData("cell-up3=ABCD|up3=1234", null, "cell-up3", "ABCD")]     // otherwise different: plain dropped
     [InlineData("cell-up3=Total|up3=total", null, "cell-up3", "Total")]  // same canon: the first wins the tie
     [InlineData("up3=remUH{eração|up3-inv=remuneração", null, "up3-inv", "remuneração")]
     [InlineData("up3=234|up3-inv= 1234 ", null, "up3-inv", "1234")]       // fuller read wins a tie
