@@ -152,8 +152,8 @@ public sealed class MousePickService
         try
         {
             // The hooks are installed through the overlay's thread, whose message loop dispatches
-            // the low-level hook callbacks.
-            RunOnUiThread(InstallHooks);
+            // the low-level hook callbacks. A token already cancelled has ended the task above.
+            if (!ct.IsCancellationRequested) RunOnUiThread(InstallHooks);
         }
         catch (Exception ex)
         {
@@ -244,7 +244,7 @@ public sealed class MousePickService
 
         try
         {
-            RunOnUiThread(InstallHooks);
+            if (!ct.IsCancellationRequested) RunOnUiThread(InstallHooks);
         }
         catch (Exception ex)
         {
@@ -412,9 +412,9 @@ public sealed class MousePickService
             // Dialogs WinForms do sidecar, não o app do cliente
             if (el.Properties.ControlType.ValueOrDefault == ControlType.Window)
             {
-                // This excludes every Windows Forms top-level window, not only those of this
-                // process, during the window pick.
-                if ((el.ClassName ?? "").Contains("WindowsForms10", StringComparison.OrdinalIgnoreCase))
+                // Only Windows Forms top-level windows of this process are excluded.
+                if (el.Properties.ProcessId.ValueOrDefault == Process.GetCurrentProcess().Id
+                    && (el.ClassName ?? "").Contains("WindowsForms10", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
