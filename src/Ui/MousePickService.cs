@@ -413,8 +413,8 @@ public sealed class MousePickService
             if (el.Properties.ControlType.ValueOrDefault == ControlType.Window)
             {
                 // Only Windows Forms top-level windows of this process are excluded.
-                if (el.Properties.ProcessId.ValueOrDefault == Process.GetCurrentProcess().Id
-                    && (el.ClassName ?? "").Contains("WindowsForms10", StringComparison.OrdinalIgnoreCase))
+                if ((el.ClassName ?? "").Contains("WindowsForms10", StringComparison.OrdinalIgnoreCase)
+                    && el.Properties.ProcessId.ValueOrDefault == Process.GetCurrentProcess().Id)
                 {
                     return true;
                 }
