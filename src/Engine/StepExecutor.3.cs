@@ -336,7 +336,7 @@ public sealed partial class StepExecutor
         if (login == null)
         {
             var path = _resolver.Resolve(GetParamString(step, "path") ?? "", context).Trim();
-            if (path.Length == 0) path = @"C:\NBS\NBSShortCut.exe";
+            if (path.Length == 0) path = NbsUi.DefaultExePath;
             if (!File.Exists(path))
                 return Fail(step.Id, $"Executável do NBS não encontrado: {path}");
 
@@ -465,7 +465,7 @@ public sealed partial class StepExecutor
                 return Fail(step.Id, $"Categoria \"{category}\" não é conhecida. Use uma de: {string.Join(", ", NbsUi.Categories)}");
             // Category buttons are ordered by geometry so the index from NbsUi.CategoryIndex maps
             // to the on-screen order; a bar with fewer buttons than the index fails.
-            var cats = OrderByGeometry(bar.FindAllDescendants(cf => cf.ByClassName("TfcShapeBtn")));
+            var cats = OrderByGeometry(bar.FindAllDescendants(cf => cf.ByClassName(NbsUi.CategoryButtonClass)));
             if (ci >= cats.Length)
                 return Fail(step.Id, $"Categoria \"{category}\" fora do alcance: a barra tem {cats.Length} categorias");
             catClickAt = ClickPointOf(cats[ci]);
@@ -532,17 +532,17 @@ public sealed partial class StepExecutor
     {
         if (ClickByOcr(barScope, module, false)) return true;
 
-        var moldura = bar.FindFirstDescendant(cf => cf.ByClassName("TfcOutlookList"));
+        var moldura = bar.FindFirstDescendant(cf => cf.ByClassName(NbsUi.ModuleListClass));
         if (moldura == null) return false;
         var at = ClickPointOf(moldura);
         if (at == null) return false;
 
         // 25 notches up first so the search always starts from the top of the list, wherever it
         // was left.
-        ScrollAt(at.Value, 25, up: true);
+        ScrollAt(at.Value, NbsUi.ModuleListPageNotches, up: true);
         // 20 rounds of 2 notches cover about 40 notches below the top; the final check after the
         // loop reads the state after the last scroll.
-        for (int i = 0; i < 20; i++)
+        for (int i = 0; i < NbsUi.ModuleListMaxScrolls; i++)
         {
             if (ClickByOcr(barScope, module, false)) return true;
             ScrollAt(at.Value, 2, up: false);
