@@ -67,7 +67,7 @@ public sealed class ElementLocator
         }
         Add(window);
         try
-        { var c = window.FindFirstDescendant(cf => cf.ByClassName("Windows.UI.Core.CoreWindow")); Add(c); } catch { }
+        { Add(window.FindFirstDescendant(cf => cf.ByClassName("Windows.UI.Core.CoreWindow"))); } catch { }
         // frames de processo Store/UWP auxiliares (diálogos internos)
         try { foreach (var f in window.FindAllDescendants(cf => cf.ByControlType(ControlType.Window))) { if (!f.Equals(window)) Add(f); } } catch { }
         if (IsApplicationFrame(sw))
@@ -484,14 +484,14 @@ public sealed class ElementLocator
     {
         // Reads that are only whitespace are ignored. When none remain, the result is empty text
         // under the first variant's name, or "" when there were no variants at all.
-        var resultados = variants.Where(v => !string.IsNullOrWhiteSpace(v.Text)).Select(v => (v.Name, v.Text.Trim())).ToList();
+        var resultados = variants.Where(v => !string.IsNullOrWhiteSpace(v.Text)).Select(v => (v.Name, Text: v.Text.Trim())).ToList();
         if (resultados.Count == 0)
             return ("", variants.Count > 0 ? variants[0].Name : "");
 
         if (!string.IsNullOrWhiteSpace(expected))
         {
-            var melhor = resultados.OrderByDescending(c => OcrMatch.OcrSimilarity(c.Item2, expected!)).First();
-            return (melhor.Item2, melhor.Name);
+            var melhor = resultados.OrderByDescending(c => OcrMatch.OcrSimilarity(c.Text, expected!)).First();
+            return (melhor.Text, melhor.Name);
         }
 
         // Medida determinística sem expected: a candidata "cell-*" manda se a
@@ -502,19 +502,19 @@ public sealed class ElementLocator
         // or at least 0.80 similar to, the plain read, cell is taken as truncated and dropped. If
         // the two differ in any other way, the plain read is dropped. Example: cell "234" against
         // plain "1234" drops the cell read "234".
-        foreach (var cand in resultados.Where(c => c.Item1.StartsWith("cell-", StringComparison.Ordinal)))
+        foreach (var cand in resultados.Where(c => c.Name.StartsWith("cell-", StringComparison.Ordinal)))
         {
-            var cruName = cand.Item1["cell-".Length..];
-            var cru = resultados.FirstOrDefault(c => c.Item1 == cruName);
-            if (cru.Item1 is null) continue;   // sem variante de paridade crua para comparar
-            var candCanon = OcrMatch.Canon(cand.Item2);
-            var cruCanon = OcrMatch.Canon(cru.Item2);
+            var cruName = cand.Name["cell-".Length..];
+            var cru = resultados.FirstOrDefault(c => c.Name == cruName);
+            if (cru.Name is null) continue;   // sem variante de paridade crua para comparar
+            var candCanon = OcrMatch.Canon(cand.Text);
+            var cruCanon = OcrMatch.Canon(cru.Text);
             bool truncada = candCanon.Length < cruCanon.Length
                 && (cruCanon.Contains(candCanon, StringComparison.Ordinal) || OcrMatch.CharSimilarity(candCanon, cruCanon) >= 0.80);
-            if (truncada) descartadas.Add(cand.Item1);
+            if (truncada) descartadas.Add(cand.Name);
             else if (candCanon != cruCanon) descartadas.Add(cruName);
         }
-        var elegiveis = resultados.Where(c => !descartadas.Contains(c.Item1)).ToList();
+        var elegiveis = resultados.Where(c => !descartadas.Contains(c.Name)).ToList();
         // If every read was discarded, all non-empty reads compete again, so a winner always
         // exists once any text was read.
         if (elegiveis.Count == 0) elegiveis = resultados;
@@ -522,12 +522,12 @@ public sealed class ElementLocator
         // menos marcas de OCR partido (glifos que parecem palavras dentro de palavra) primeiro;
         // empate: a mais cheia (preserva um dígito inicial real); empate: variante mais barata.
         var winner = elegiveis
-            .Select((c, i) => (c, i, a: Anomalias(c.Item2)))
+            .Select((c, i) => (c, i, a: Anomalias(c.Text)))
             .OrderBy(x => x.a)
-            .ThenByDescending(x => x.c.Item2.Length)
+            .ThenByDescending(x => x.c.Text.Length)
             .ThenBy(x => x.i)
             .First().c;
-        return (winner.Item2, winner.Name);
+        return (winner.Text, winner.Name);
     }
 
     /// <summary>
@@ -652,8 +652,7 @@ public sealed class ElementLocator
         catch { }
         // When the window cannot be found or has no size, the primary screen is used. Relative
         // regions are then offset from the screen origin.
-        var bounds = System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
-        return new Rectangle(bounds.X, bounds.Y, bounds.Width, bounds.Height);
+        return System.Windows.Forms.Screen.PrimaryScreen!.Bounds;
     }
 
     private static Bitmap? CaptureRegion(Rectangle region)

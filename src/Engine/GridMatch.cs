@@ -99,13 +99,13 @@ public static class GridMatch
     /// <summary>Desfecho: Sim, Nao, ou Parcial quando a leitura perdeu so os centavos do valor esperado.</summary>
     public static Outcome Money(string read, string value)
     {
-        var anterior = ParseMoney(value, out var temCentsExp);   // o que o robô espera
-        var novo = ParseMoney(read, out var temCentsLe);         // o que a janela mostra
-        if (anterior is null || novo is null) return Outcome.No;
+        var esperado = ParseMoney(value, out var temCentsExp);   // o que o robô espera
+        var lido = ParseMoney(read, out var temCentsLe);         // o que a janela mostra
+        if (esperado is null || lido is null) return Outcome.No;
         // iguais até meio centavo
-        if (Math.Abs(anterior.Value - novo.Value) < 0.005m) return Outcome.Yes;
+        if (Math.Abs(esperado.Value - lido.Value) < 0.005m) return Outcome.Yes;
         // a leitura veio sem centavos e a parte inteira bate com a do valor esperado
-        if (!temCentsLe && temCentsExp && decimal.Truncate(anterior.Value) == novo.Value) return Outcome.Partial;
+        if (!temCentsLe && temCentsExp && decimal.Truncate(esperado.Value) == lido.Value) return Outcome.Partial;
         return Outcome.No;
     }
 
@@ -161,8 +161,6 @@ public static class GridMatch
     /// </summary>
     public static decimal? ParseMoney(string? s, out bool hasCents)
     {
-        decimal v;
-        var hasCentsLocal = false;
         hasCents = false;
         // After the glyph swap, only digits, commas, dots and minus are kept. Currency symbols and
         // spaces are dropped.
@@ -174,17 +172,16 @@ public static class GridMatch
         if (lastSep >= 0 && raw.Length - lastSep - 1 == 2)       // dois digitos depois do separador: centavos
         {
             intPart = raw[..lastSep]; fracPart = raw[(lastSep + 1)..];
-            hasCentsLocal = true;
+            hasCents = true;
         }
         else intPart = raw;                                      // separador de milhar ou nenhum centavo
         // This strips every other separator and any minus from the integer part.
         intPart = new string(intPart.Where(char.IsDigit).ToArray());
         if (intPart.Length == 0) intPart = "0";
-        hasCents = hasCentsLocal;
         // Invariant culture makes "." the decimal point whatever the machine culture. The sign
         // comes only from a leading "-" in the original text.
         return decimal.TryParse(intPart + (fracPart.Length > 0 ? "." + fracPart : ""),
-            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v)
+            System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var v)
             ? ((s ?? "").TrimStart().StartsWith('-') ? -v : v) : null;
     }
 }
