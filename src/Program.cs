@@ -288,9 +288,9 @@ public static class Program
             string accept;
             using (var sha1 = SHA1.Create())
                 accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            var ok = Encoding.ASCII.GetBytes(
+            var handshake = Encoding.ASCII.GetBytes(
                 $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
-            stream.Write(ok, 0, ok.Length);
+            stream.Write(handshake, 0, handshake.Length);
 
             var ws = WebSocketProtocol.CreateFromStream(stream, isServer: true, subProtocol: null, keepAliveInterval: TimeSpan.FromSeconds(30));
             _extensionSocket = ws;

@@ -51,7 +51,7 @@ public sealed class ExtensionBridge
             tcs.TrySetResult(result);
     }
 
-    public async Task<BridgeResult> SendAsync(string op, object? args, int timeoutMs)
+    public async Task<BridgeResult> SendAsync(string command, object? args, int timeoutMs)
     {
         var sock = _socket;
         if (sock is null || sock.State != WebSocketState.Open)
@@ -65,7 +65,7 @@ public sealed class ExtensionBridge
         // still finds its entry.
         _pending[id] = tcs;
 
-        var msg = JsonSerializer.Serialize(new { id, op = "browserCommand", command = op, args }, Models.JsonDefaults.Options);
+        var msg = JsonSerializer.Serialize(new { id, op = "browserCommand", command, args }, Models.JsonDefaults.Options);
         var bytes = System.Text.Encoding.UTF8.GetBytes(msg);
 
         // operações do WebSocket em paralelo não são permitidas — um lock de envio garante uma de cada vez
@@ -87,7 +87,7 @@ public sealed class ExtensionBridge
         if (completed != tcs.Task)
         {
             _pending.TryRemove(id, out _);
-            throw new TimeoutException($"A extensão não respondeu ao comando '{op}' no tempo limite.");
+            throw new TimeoutException($"A extensão não respondeu ao comando '{command}' no tempo limite.");
         }
         // If FailAllPending set an exception on this request, awaiting it here rethrows that
         // exception.
@@ -203,15 +203,15 @@ public sealed class ExtensionBrowserEngine : IBrowserEngine
 
     // ---- helpers de envio/leitura ----
 
-    private JsonElement Send(string op, object? args, int timeoutMs)
+    private JsonElement Send(string command, object? args, int timeoutMs)
     {
         // This blocks the calling thread until the reply or the timeout, because the engine
         // interface is synchronous.
-        var result = _bridge.SendAsync(op, args, timeoutMs).GetAwaiter().GetResult();
+        var result = _bridge.SendAsync(command, args, timeoutMs).GetAwaiter().GetResult();
         // A reply with Ok false becomes an exception that carries the extension's error text when
         // it sent one.
         if (!result.Ok)
-            throw new InvalidOperationException(result.Error ?? $"Falha no comando '{op}' da extensão.");
+            throw new InvalidOperationException(result.Error ?? $"Falha no comando '{command}' da extensão.");
         return result.Output;
     }
 

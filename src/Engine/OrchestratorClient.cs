@@ -81,9 +81,9 @@ public sealed class OrchestratorClient
         try
         {
             using var client = CreateClient();
-            var qs = "/assets/" + Uri.EscapeDataString(name);
-            if (!string.IsNullOrWhiteSpace(field)) qs += "?field=" + Uri.EscapeDataString(field);
-            var resp = await client.GetAsync(_baseUrl + qs);
+            var path = "/assets/" + Uri.EscapeDataString(name);
+            if (!string.IsNullOrWhiteSpace(field)) path += "?field=" + Uri.EscapeDataString(field);
+            var resp = await client.GetAsync(_baseUrl + path);
             var text = await resp.Content.ReadAsStringAsync();
             // On a non-success status only the code is reported; the body read above is discarded.
             if (!resp.IsSuccessStatusCode) return (false, null, $"asset HTTP {(int)resp.StatusCode}");

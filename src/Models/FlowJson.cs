@@ -68,15 +68,15 @@ public static class FlowJson
             !root.TryGetProperty("sequences", out var seqs) ||
             seqs.ValueKind != JsonValueKind.Array) return result;
 
-        foreach (var a in seqs.EnumerateArray())
+        foreach (var seq in seqs.EnumerateArray())
         {
             // Missing, null and empty ids all end as an empty string, and such sequences are
             // skipped.
-            var id = a.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
+            var id = seq.TryGetProperty("id", out var idEl) ? idEl.GetString() ?? "" : "";
             if (string.IsNullOrEmpty(id)) continue;
 
             var parameters = new List<string>();
-            if (a.TryGetProperty("params", out var ps) && ps.ValueKind == JsonValueKind.Array)
+            if (seq.TryGetProperty("params", out var ps) && ps.ValueKind == JsonValueKind.Array)
             {
                 foreach (var prm in ps.EnumerateArray())
                 {
@@ -91,9 +91,9 @@ public static class FlowJson
             result[id] = new SequenceModel
             {
                 Id = id,
-                Name = a.TryGetProperty("name", out var nm) ? nm.GetString() ?? "" : "",
+                Name = seq.TryGetProperty("name", out var nm) ? nm.GetString() ?? "" : "",
                 Params = parameters,
-                Body = a.TryGetProperty("body", out var body) ? ParseSteps(body) : [],
+                Body = seq.TryGetProperty("body", out var body) ? ParseSteps(body) : [],
             };
         }
         return result;

@@ -16,11 +16,11 @@ public static class SelectorBuilder
     {
         var info = TopLevelWindows.Describe(TopLevelWindows.RootHwndOf(element));
         if (info != null)
-            return new SelectorWindow { Title = Blank(info.Title) ?? Blank(SafeName(element)), ProcessName = info.ProcessName, ClassName = Blank(info.ClassName) };
+            return new SelectorWindow { Title = NullIfBlank(info.Title) ?? NullIfBlank(SafeName(element)), ProcessName = info.ProcessName, ClassName = NullIfBlank(info.ClassName) };
         // Without a visible top-level hwnd the element itself describes the window.
         string? process = null;
         try { process = Process.GetProcessById(element.Properties.ProcessId.ValueOrDefault).ProcessName; } catch { }
-        return new SelectorWindow { Title = Blank(SafeName(element)), ProcessName = process, ClassName = Blank(element.ClassName) };
+        return new SelectorWindow { Title = NullIfBlank(SafeName(element)), ProcessName = process, ClassName = NullIfBlank(element.ClassName) };
     }
 
     /// <summary>
@@ -34,9 +34,9 @@ public static class SelectorBuilder
         var target = new SelectorTarget
         {
             ControlType = element.ControlType.ToString(),
-            AutomationId = Blank(element.Properties.AutomationId.ValueOrDefault),
-            Name = Blank(SafeName(element)),
-            ClassName = Blank(element.ClassName),
+            AutomationId = NullIfBlank(element.Properties.AutomationId.ValueOrDefault),
+            Name = NullIfBlank(SafeName(element)),
+            ClassName = NullIfBlank(element.ClassName),
         };
         var all = scope.FindAllDescendants();
         if (target.AutomationId != null && all.FirstOrDefault(e => e.Properties.AutomationId.ValueOrDefault == target.AutomationId)?.Equals(element) == true)
@@ -49,7 +49,7 @@ public static class SelectorBuilder
         return new SelectorModel { Window = WindowFromElement(scope), Target = target };
     }
 
-    private static string? Blank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
     private static string SafeName(AutomationElement el)
     {
