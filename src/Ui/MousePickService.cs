@@ -57,7 +57,7 @@ public sealed class MousePickService
     }
 
     /// <summary>
-    /// Tela 01 — picker só por janelas top-level. Cada hover destaca a janela
+    /// Picker só por janelas top-level. Cada hover destaca a janela
     /// inteira (retângulo); o clique devolve o SelectorWindow da janela sob o cursor,
     /// sem nunca escolher um elemento interno. ESC cancela.
     /// </summary>
