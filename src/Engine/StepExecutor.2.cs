@@ -35,9 +35,9 @@ public sealed partial class StepExecutor
 
         var value = _resolver.Resolve(GetParamString(step, "value") ?? "", context);
         if (string.IsNullOrEmpty(value)) return Fail(step.Id, "Valor do item vazio");
-        return TrySelectByText(el, value, out var err2)
+        return TrySelectByText(el, value, out var textError)
             ? Ok(step.Id, value)
-            : Fail(step.Id, err2 ?? $"Item \"{value}\" não encontrado na lista");
+            : Fail(step.Id, textError ?? $"Item \"{value}\" não encontrado na lista");
     }
 
     private static bool IsCombo(AutomationElement el)
@@ -180,8 +180,7 @@ public sealed partial class StepExecutor
 
     private static bool NameContains(AutomationElement el, string text)
     {
-        var n = SafeName(el);
-        return n.Contains(text, StringComparison.OrdinalIgnoreCase);
+        return SafeName(el).Contains(text, StringComparison.OrdinalIgnoreCase);
     }
 
     private static AutomationElement? FindButton(AutomationElement root, string[] labels)
@@ -460,7 +459,7 @@ public sealed partial class StepExecutor
                 case "div":
                     // This check returns a failure result before decimal division would throw for
                     // a zero divisor.
-                    if (b.Value == decimal.Zero) return Fail(step.Id, "Divisão por zero");
+                    if (b.Value == 0m) return Fail(step.Id, "Divisão por zero");
                     value = a.Value / b.Value;
                     break;
                 default: return Fail(step.Id, $"Operação desconhecida: {op}");
@@ -469,14 +468,14 @@ public sealed partial class StepExecutor
 
         // AwayFromZero rounds 2.345 with 2 decimals to 2.35 and -2.345 to -2.35. The default
         // banker's rounding would give 2.34.
-        var q = Math.Round(value, decimals, MidpointRounding.AwayFromZero);
+        var rounded = Math.Round(value, decimals, MidpointRounding.AwayFromZero);
         // The absolute value is formatted so the sign can be added again in front after the digits
         // are split on the invariant '.'.
-        var abs = Math.Abs(q).ToString("F" + decimals, CultureInfo.InvariantCulture);
+        var abs = Math.Abs(rounded).ToString("F" + decimals, CultureInfo.InvariantCulture);
         var dot = abs.IndexOf('.');
         var intPart = dot < 0 ? abs : abs[..dot];
         var fracPart = dot < 0 ? "" : abs[(dot + 1)..];
-        var signPrefix = q < decimal.Zero ? "-" : "";
+        var signPrefix = rounded < 0m ? "-" : "";
 
         string result;
         // With 0 decimals the fraction is dropped entirely and the separator is never used.
@@ -520,24 +519,24 @@ public sealed partial class StepExecutor
         else if (lastDot >= 0) decimalSep = s.IndexOf('.') == lastDot ? '.' : '\0';
 
         var intPartStr = s;
-        var fracPanicStr = "";
+        var fracPartStr = "";
         if (decimalSep != '\0')
         {
             intPartStr = s[..s.LastIndexOf(decimalSep)];
-            fracPanicStr = s[(s.LastIndexOf(decimalSep) + 1)..];
+            fracPartStr = s[(s.LastIndexOf(decimalSep) + 1)..];
         }
 
         intPartStr = intPartStr.Replace(",", "").Replace(".", "");
-        fracPanicStr = fracPanicStr.Replace(",", "").Replace(".", "");
+        fracPartStr = fracPartStr.Replace(",", "").Replace(".", "");
 
         // Input with only separators, such as "," or ".,.", has no digits and is rejected here
         // instead of being parsed as zero.
-        if (intPartStr.Length == 0 && fracPanicStr.Length == 0) return null;
+        if (intPartStr.Length == 0 && fracPartStr.Length == 0) return null;
 
         // Digits are rebuilt around a single '.' and parsed with the invariant culture, so the
         // user's locale never changes the result. A missing integer or fraction part becomes "0",
         // so ",5" gives 0.5 and "7," gives 7.0.
-        var canonical = (intPartStr.Length == 0 ? "0" : intPartStr) + "." + (fracPanicStr.Length == 0 ? "0" : fracPanicStr);
+        var canonical = (intPartStr.Length == 0 ? "0" : intPartStr) + "." + (fracPartStr.Length == 0 ? "0" : fracPartStr);
         if (!decimal.TryParse(canonical, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var parsed))
             return null;
         return negative ? -parsed : parsed;
@@ -655,8 +654,7 @@ public sealed partial class StepExecutor
         if (cond == null) return Fail(step.Id, "Condição ausente");
         var ok = EvaluateCondition(cond, context);
         var branch = ok ? step.Then : step.Else;
-        var result = RunBranch(branch, context);
-        return result ?? Ok(step.Id);
+        return RunBranch(branch, context) ?? Ok(step.Id);
     }
 
     private StepResultModel ExecLoop(StepModel step, Dictionary<string, object?> context)

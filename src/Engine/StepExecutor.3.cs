@@ -11,7 +11,7 @@ using RpaStudio.Sidecar.Ui;
 namespace RpaStudio.Sidecar.Engine;
 
 /// <summary>
-/// Interpreta e executa um passo operacional (spec 06). Nada aqui anda por sorte:
+/// Interpreta e executa um passo operacional. Nada aqui anda por sorte:
 /// achou o elemento e ele obedeceu, o passo só passa depois da nova tela/estado ser reconhecida.
 /// Toda falha termina em Falha com screenshot.
 /// </summary>

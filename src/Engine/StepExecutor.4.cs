@@ -285,7 +285,7 @@ public sealed partial class StepExecutor
         // Reached only when Invoke threw; the physical click targets the same button.
         var pt = ClickPointOf(btn);
         if (pt is null) return false;
-        try { Mouse.Click((System.Drawing.Point)pt, MouseButton.Left); return true; }
+        try { Mouse.Click(pt.Value, MouseButton.Left); return true; }
         catch { return false; }
     }
     // ---------------------------------------------------------------------
@@ -329,9 +329,9 @@ public sealed partial class StepExecutor
         if (!NativeMethods.GetWindowRect(winHwnd, out var r))
             return Fail(step.Id, "Não foi possível medir a janela");
 
-        var bruto = string.Equals(mode, "ocr", StringComparison.OrdinalIgnoreCase);   // modo de OCR solicitado
+        var modoOcr = string.Equals(mode, "ocr", StringComparison.OrdinalIgnoreCase);   // modo de OCR solicitado
         var lido = "";
-        if (!bruto)
+        if (!modoOcr)
         {
             try
             {
@@ -389,10 +389,10 @@ public sealed partial class StepExecutor
             // read is simply returned.
             OcrTrace.Annotate(null, decision: "reject");
             // Quando só os centavos faltam, a mensagem aponta a leitura como suspeita.
-            var centsCorpo = GridMatch.OnlyCentsMissing(lido, expect)
+            var dicaCentavos = GridMatch.OnlyCentsMissing(lido, expect)
                 ? " (a parte inteira bate; o OCR pode ter comido os centavos — confira a região do campo)"
                 : "";
-            return Fail(step.Id, $"Campo não confere: esperado conter \"{expect}\", lido \"{lido}\"{centsCorpo}");
+            return Fail(step.Id, $"Campo não confere: esperado conter \"{expect}\", lido \"{lido}\"{dicaCentavos}");
         }
         if (expect.Length > 0) OcrTrace.Annotate(null, decision: "match");
         return Ok(step.Id, lido);

@@ -104,8 +104,8 @@ public sealed partial class StepExecutor
                     // Three points are sampled (left edge +2, middle, right edge −2), so a window
                     // covering only part of the column is still caught.
                     foreach (var px in new[] { colRect.Left + 2, colRect.Left + colRect.Width / 2, colRect.Right - 2 })
-                        if (!PointBelongsToWindow(new Point(px, cy), hwnd, out var quem))
-                        { motivo = $"o ponto lido {quem}"; break; }
+                        if (!PointBelongsToWindow(new Point(px, cy), hwnd, out var motivoPonto))
+                        { motivo = $"o ponto lido {motivoPonto}"; break; }
                 }
                 if (motivo is null) continue;
                 var detalhe = $"A coluna \"{col.Name}\" ({col.OffsetX}..{col.OffsetX + col.Width} da janela) não dá para ler: {motivo}. "

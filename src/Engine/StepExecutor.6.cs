@@ -127,9 +127,9 @@ public sealed partial class StepExecutor
 
         // The message reports the first criterion given (name, then index, then OCR text). The OCR
         // suffix is appended only when OCR was also tried.
-        string ocrTriedSpot = ocr.Length > 0 ? " — e o OCR também não achou o texto" : "";
-        if (name.Length > 0) return Fail(step.Id, $"Botão \"{name}\" não encontrado na janela {scopeLabel} ({botões.Length} botões na árvore){ocrTriedSpot}");
-        if (idx is { } i2) return Fail(step.Id, $"A janela {scopeLabel} tem {botões.Length} botões; foi pedido o {i2}º{ocrTriedSpot}");
+        string sufixoOcr = ocr.Length > 0 ? " — e o OCR também não achou o texto" : "";
+        if (name.Length > 0) return Fail(step.Id, $"Botão \"{name}\" não encontrado na janela {scopeLabel} ({botões.Length} botões na árvore){sufixoOcr}");
+        if (idx is { } pedido) return Fail(step.Id, $"A janela {scopeLabel} tem {botões.Length} botões; foi pedido o {pedido}º{sufixoOcr}");
         return Fail(step.Id, $"Texto \"{ocr}\" não encontrado por OCR na janela {scopeLabel}");
     }
 
@@ -138,8 +138,7 @@ public sealed partial class StepExecutor
     {
         if (hwnd != IntPtr.Zero && NativeMethods.IsZoomed(hwnd))
         {
-            // 9 is the ShowWindow restore command.
-            NativeMethods.ShowWindow(hwnd, 9); // SW_RESTORE
+            NativeMethods.ShowWindow(hwnd, NativeMethods.SW_RESTORE);
             Thread.Sleep(180); // deixa a janela refazer o layout no tamanho restaurado
         }
     }
