@@ -113,7 +113,7 @@ public sealed partial class StepExecutor
                     + "Causa mais comum: a sessão RDP do robô ficou mais estreita que 1280 px e a barra do NBS ShortCut (sempre-por-cima, encostada à direita) cobre o lado direito da janela normalizada — reconecte o RDP com 1280x1024 ou mais";
                 // Before failing, every output variable is cleared, so later steps never see a
                 // value left over from an earlier run.
-                foreach (var c2 in columns) if (c2.SaveTo is not null) context[c2.SaveTo] = "";
+                foreach (var coluna in columns) if (coluna.SaveTo is not null) context[coluna.SaveTo] = "";
                 if (countSaveTo.Length > 0) context[countSaveTo] = "0";
                 if (readSaveTo.Length > 0) context[readSaveTo] = "0";
                 if (rowSaveTo.Length > 0) context[rowSaveTo] = "";
